@@ -1,0 +1,17 @@
+namespace RobotStudio.Services.Physics
+{
+    /// <summary>
+    /// Contains various parameters defining the physics settings
+    /// </summary>
+    internal static class PhysicsParameters
+    {
+        public const float ModelingVelocityDamping = 1e3f;
+        public const double ModelingExternalTimeStep = 1e-1;
+        public const double ModelingInternalTimeStep = 2e-2;
+
+        public const float FreehandVelocityDamping = 1e1f;
+        public const double FreehandComplianceFactor = 1e2 * 5;
+        public const double FreehandCableComplianceFactor = 1e3 * 5 * 10;
+        public const double FreehandForcedCableComplianceFactor = 2e2 * 5;
+    }
+}
