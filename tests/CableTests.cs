@@ -47,7 +47,7 @@ public class CableTests
     }
 
     [Fact]
-    public void Cables_RecreatedFromStoredSegmentsWhenTheStationOpensAgain()
+    public void Cables_RecreatedFromStoredSegmentsWhenTheStationOpensAgainOrPhysicsIsSwitchedBackOn()
     {
         var box = NewPart("Box", PhysicsMotionControl.Kinematic);
         var cable = NewCable(new Vector3(), new Vector3(0, 0, 0.3));
@@ -61,6 +61,12 @@ public class CableTests
         Assert.Equal(segments, cable.Segments);
         Assert.All(segments, s => Assert.True(CableHelper.GetSegmentMatrixForPersistence(s).AlmostEquals(Api.GetCableSegmentMatrix(cable, s), 1e-9)));
         Assert.Contains($"attachedTo={Id(box)} fixed=False", Lines("Segment Body")[0]);
+
+        cable.PhysicsMotionControl = PhysicsMotionControl.None;
+        Assert.Empty(Lines("Cable radius"));
+        cable.PhysicsMotionControl = PhysicsMotionControl.Dynamic;
+        Assert.Single(Lines("Cable radius"));
+        Assert.True(CableHelper.GetSegmentMatrixForPersistence(segments[1]).AlmostEquals(Api.GetCableSegmentMatrix(cable, segments[1]), 1e-9));
     }
 
     [Fact]

@@ -521,6 +521,8 @@ namespace RobotStudio.Services.Physics
                     {
                         _cableMap.Remove(cable);
                         _agxSimulation.remove(cableInst);
+                        foreach (var theSegment in CableHelper.GetSegments(cable))
+                            _cableSegmentMap.Remove(theSegment);
                     }
                 }
             }
