@@ -63,6 +63,9 @@ public class ConstraintTests
         hinge.SetMotorParameters(0, new PhysicsMotorParameters { DesiredSpeed = 6 });
         Api.OnConstraintChanged(hinge);
         Assert.Contains("TargetSpeedController enabled=False forceRange=(0 0) speed=6 ", Listing());
+        a.PhysicsMotionControl = PhysicsMotionControl.None;
+        Api.OnConstraintRemoved(hinge);
+        Assert.Empty(Lines($"uuid={Id(hinge)}"));
 
         var elsewhere = NewPart("Elsewhere", PhysicsMotionControl.Dynamic);
         new Station().GraphicComponents.Add(elsewhere);

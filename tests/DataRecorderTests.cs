@@ -36,5 +36,8 @@ public class DataRecorderTests
         recorder.Values.Clear();
         Run(0.08);
         Assert.Empty(recorder.Values);
+        recorder.Subscribe(subscribed);
+        Station.ActiveStation = null;
+        recorder.Unsubscribe(subscribed);
     }
 }

@@ -44,13 +44,20 @@ public class PhysicsServiceTests
     {
         Open(NewPart("Box", PhysicsMotionControl.Dynamic));
         Assert.Single(Simulator.DataRecorder.Sources.OfType<DataRecorderPhysicsSource>());
-        Thread stepThread = null;
-        EventHandler after = (s, e) => stepThread = Thread.CurrentThread;
-        PhysicsService.AfterTimeStep += after;
-        Run(0.02);
-        PhysicsService.AfterTimeStep -= after;
-        Assert.NotSame(Thread.CurrentThread, stepThread);
-        Assert.True(stepThread.IsBackground);
+        Thread agxThread = null;
+        var busy = new ManualResetEventSlim();
+        AgxRuntime.PushThreadWorkAsTask(() => { agxThread = Thread.CurrentThread; busy.Wait(); });
+        Simulator.State = SimulationState.Running;
+        var step = Service.OnSimulatorStep(0.02);
+        Assert.False(step.IsCompleted);
+        busy.Set();
+        Assert.True(step.Wait(10000));
+        Assert.NotSame(Thread.CurrentThread, agxThread);
+        Assert.True(agxThread.IsBackground);
+
+        var failing = AgxRuntime.PushThreadWorkAsTask(() => throw new InvalidOperationException());
+        Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => failing.Wait(10000)).InnerException);
+        Run(0.04);
     }
 
     [Fact]
@@ -125,7 +132,7 @@ public class PhysicsServiceTests
         PhysicsService.ComponentMotionControlChanged += record;
 
         part.PhysicsMotionControl = PhysicsMotionControl.Dynamic;
-        Assert.Contains("motion=DYNAMICS", BodyLine(part));
+        Assert.Matches("motion=DYNAMICS .* damping=1000 ", BodyLine(part));
         part.PhysicsMotionControl = PhysicsMotionControl.Static;
         Assert.Contains("motion=STATIC", BodyLine(part));
         Assert.Equal(new GraphicComponent[] { inner, owned }, Api.GetGraphicComponents(PhysicsMotionControl.Dynamic));

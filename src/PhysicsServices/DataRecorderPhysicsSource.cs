@@ -67,7 +67,7 @@ namespace RobotStudio.Services.Physics
                 }
                 else
                 {
-                    var obj = Station.ActiveStation.GetObjectFromUniqueId(parts[2]);
+                    var obj = Station.ActiveStation?.GetObjectFromUniqueId(parts[2]);
                     if (obj != null)
                     {
                         IncrementSub(obj, 1);
@@ -89,7 +89,7 @@ namespace RobotStudio.Services.Physics
                 }
                 else
                 {
-                    var obj = Station.ActiveStation.GetObjectFromUniqueId(parts[2]);
+                    var obj = Station.ActiveStation?.GetObjectFromUniqueId(parts[2]);
                     if (obj != null)
                     {
                         IncrementSub(obj, -1);

@@ -84,8 +84,15 @@ namespace RobotStudio.Services.Physics
             var tcs = new TaskCompletionSource<object>();
             PushThreadWork(() =>
             {
-                a();
-                tcs.SetResult(null);
+                try
+                {
+                    a();
+                    tcs.SetResult(null);
+                }
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
             });
             return tcs.Task;
         }

@@ -859,6 +859,7 @@ namespace RobotStudio.Services.Physics
         private RigidBody CreateRigidBody(GraphicComponent gc)
         {
             var rb = new RigidBody();
+            rb.setVelocityDamping(_dampedModeling ? _dampingFactor : 0f);
             _gcToRigidBodyMap[gc] = rb;
             CreateRigidBodyGeometryRec(gc, rb, Matrix4.Identity);
 
@@ -999,6 +1000,8 @@ namespace RobotStudio.Services.Physics
         {
             if (constraint.SecondComponent == null)
                 return;      // AGX dynamics default: no collision with world (static environments)
+            if (!_gcToRigidBodyMap.ContainsKey(constraint.FirstComponent) || !_gcToRigidBodyMap.ContainsKey(constraint.SecondComponent))
+                return;      // a body removed from the simulation took its geometries with it
 
             EnableCollisions(
                 _gcToRigidBodyMap[constraint.FirstComponent],
