@@ -10,8 +10,8 @@ namespace RobotStudio.Services.Physics
         public const double ModelingInternalTimeStep = 2e-2;
 
         public const float FreehandVelocityDamping = 1e1f;
-        public const double FreehandComplianceFactor = 1e2 * 5;
-        public const double FreehandCableComplianceFactor = 1e3 * 5 * 10;
-        public const double FreehandForcedCableComplianceFactor = 2e2 * 5;
+        public const double FreehandComplianceFactor = 5e2;
+        public const double FreehandCableComplianceFactor = 5e4;
+        public const double FreehandForcedCableComplianceFactor = 1e3;
     }
 }

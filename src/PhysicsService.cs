@@ -288,10 +288,10 @@ namespace RobotStudio.Services.Physics
                 
             for (int i = 0; i < 3; i++)
             {
-                double factor = 500;
+                double factor = PhysicsParameters.FreehandComplianceFactor;
                 if (c is Cable)
                 {
-                    factor = force ? 1000 : 50000;
+                    factor = force ? PhysicsParameters.FreehandForcedCableComplianceFactor : PhysicsParameters.FreehandCableComplianceFactor;
                 }
                 var compliance = _freehandConstraint.getCompliance((uint)i);
                 _freehandConstraint.setCompliance(compliance * factor, i);
@@ -302,7 +302,7 @@ namespace RobotStudio.Services.Physics
             var cable = c as Cable;
             if (cable != null)
             {
-                _physicsSimulation.SetCableDamping(cable, 10.0f);
+                _physicsSimulation.SetCableDamping(cable, PhysicsParameters.FreehandVelocityDamping);
             }
             return true;
         }

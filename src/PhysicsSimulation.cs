@@ -31,7 +31,7 @@ namespace RobotStudio.Services.Physics
         // Modeling
         private HashSet<GraphicComponent> _changedKinematicComponents = new HashSet<GraphicComponent>();
         private bool _dampedModeling;
-        private const float _dampingFactor = 1000f;
+        private const float _dampingFactor = PhysicsParameters.ModelingVelocityDamping;
         private double _lastWakeUpTime = 0;
 
         private DataRecorderPhysicsSource _dataRecorderSource;
@@ -237,7 +237,7 @@ namespace RobotStudio.Services.Physics
             // time stepping this causes a penetration correcting velocity proportional to the penetration depth to be
             // introduced. We want to avoid that, so determine the time range needed given required velocity, assuming
             // the move was performed in 0.1 seconds. If too large, we override the 0.1 step based on what we need.
-            var timeStep = 0.1;
+            var timeStep = PhysicsParameters.ModelingExternalTimeStep;
             foreach (var gc in _changedKinematicComponents)
             {
                 if (_gcToRigidBodyMap.TryGetValue(gc,  out var rb))
@@ -383,7 +383,7 @@ namespace RobotStudio.Services.Physics
         {
             var simProps = _station.PhysicsSimulationProperties;
             _agxSimulation.setTimeStep(Simulator.State == SimulationState.Started ? 
-                simProps.TimeStep : 0.02);
+                simProps.TimeStep : PhysicsParameters.ModelingInternalTimeStep);
             _agxSimulation.setUniformGravity(new Vec3(0, 0, -simProps.Gravity));
 
             if ((_rbFloor != null) != simProps.Floor || !Globals.AlmostEquals(_floorheight, simProps.FloorHeight))
