@@ -18,7 +18,7 @@ namespace RobotStudio.Services.Physics
 
         public void Initialize()
         {
-            Project.ActiveProjectChanged += Station_ActiveProjectChanged;
+            Project.ActiveProjectChanged += Project_ActiveProjectChanged;
             AgxRuntime.Initialize();
 
             _dataRecorderSource = new DataRecorderPhysicsSource();
@@ -48,7 +48,7 @@ namespace RobotStudio.Services.Physics
 
         public void Dispose()
         {
-            Project.ActiveProjectChanged -= Station_ActiveProjectChanged;
+            Project.ActiveProjectChanged -= Project_ActiveProjectChanged;
             if (_physicsSimulation != null)
             {
                 _physicsSimulation.Dispose();
@@ -74,7 +74,7 @@ namespace RobotStudio.Services.Physics
             }
         }
 
-        private void Station_ActiveProjectChanged(object sender, EventArgs e)
+        private void Project_ActiveProjectChanged(object sender, EventArgs e)
         {
             if (_physicsSimulation != null)
             {
@@ -111,14 +111,14 @@ namespace RobotStudio.Services.Physics
 
         public void OnPhysicsGeometryChanged(GraphicComponent c)
         {
-            var shape = c as API.Internal.Cable;
-            if (shape != null)   // cache for cable shapes is destroyed as well as shape
+            var cable = c as API.Internal.Cable;
+            if (cable != null)   // cache for cable shapes is destroyed as well as shape
             {
-                var gfx = (IGfxObject)shape;
-                var shape2 = gfx.Gfx.Shape;
+                var gfx = (IGfxObject)cable;
+                var shape = gfx.Gfx.Shape;
                 gfx.Gfx.Shape = null;
-                if (shape2 != null)
-                    shape2.Dispose();
+                if (shape != null)
+                    shape.Dispose();
                 GfxEvents.InvalidateShape(gfx);
             }
         }

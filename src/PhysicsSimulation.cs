@@ -497,25 +497,25 @@ namespace RobotStudio.Services.Physics
 
         internal void OnPhysicsMotionControlChanged(GraphicComponent gc)
         {
-            var the = gc.PhysicsMotionControl;
+            var motionControl = gc.PhysicsMotionControl;
             var rb = _gcToRigidBodyMap.GetValue(gc);
 
             if (gc is global::RobotStudio.API.Internal.Cable cable)
             {
-                if (the == PhysicsMotionControl.Kinematic || the == PhysicsMotionControl.Static)
+                if (motionControl == PhysicsMotionControl.Kinematic || motionControl == PhysicsMotionControl.Static)
                 {
                     throw new InvalidOperationException();
                 }
 
                 var cableInst = _cableMap.GetValue(cable);
-                if (the == PhysicsMotionControl.Dynamic && cableInst == null)
+                if (motionControl == PhysicsMotionControl.Dynamic && cableInst == null)
                 {
                     if (CableHelper.GetSegments(cable).Count > 0)
                         RecreateCableFromSegments(cable);
                     else
                         CreateCable(cable);
                 }
-                else if (the == PhysicsMotionControl.None)
+                else if (motionControl == PhysicsMotionControl.None)
                 {
                     if (cableInst != null)
                     {
@@ -528,12 +528,12 @@ namespace RobotStudio.Services.Physics
             }
             else
             {
-                if (the != PhysicsMotionControl.None && gc.ContainingProject == _station)
+                if (motionControl != PhysicsMotionControl.None && gc.ContainingProject == _station)
                 {
                     if (rb == null)
                         rb = CreateRigidBody(gc);
 
-                    switch (the)
+                    switch (motionControl)
                     {
                         case PhysicsMotionControl.Static:
                             rb.setMotionControl(RigidBody.MotionControl.STATIC);
@@ -630,13 +630,13 @@ namespace RobotStudio.Services.Physics
             }
 
             // Save segment transforms for segment re-creation
-            var cablSgs = CableHelper.GetSegments(cable).ToArray();
-            var segmentTransforms = cablSgs.ToDictionary(s => s, s => this.GetCableSegmentMatrix(s));
+            var oldSegments = CableHelper.GetSegments(cable).ToArray();
+            var segmentTransforms = oldSegments.ToDictionary(s => s, s => this.GetCableSegmentMatrix(s));
 
             var cableInst = _cableMap[cable];
             _agxSimulation.remove(cableInst);
             _cableMap.Remove(cable);
-            foreach (var theSegment in cablSgs)
+            foreach (var theSegment in oldSegments)
                 _cableSegmentMap.Remove(theSegment);
 
             var startDir = controlPoints[1].Position - controlPoints[0].Position;
@@ -673,7 +673,7 @@ namespace RobotStudio.Services.Physics
                 // First and last are the only ones with the same transform as before
                 if (i == 0 || i == numSegments - 1)
                 {
-                    var oldSegment = i == 0 ? cablSgs.First() : cablSgs.Last();
+                    var oldSegment = i == 0 ? oldSegments.First() : oldSegments.Last();
                     var mat = segmentTransforms[oldSegment];
                     body.setTransform(mat.ToAgxMatrix());
 
@@ -704,13 +704,13 @@ namespace RobotStudio.Services.Physics
                 {
                     // There is no 1:1 mapping in subsegments in agx from the previous segments,
                     // so create as intermediate transform between them.
-                    var floatIdx = (double)i * cablSgs.Length / numSegments;
+                    var floatIdx = (double)i * oldSegments.Length / numSegments;
                     var idxFloor = (int)System.Math.Floor(floatIdx);
-                    var idxCeil = System.Math.Min((int)System.Math.Ceiling(floatIdx), cablSgs.Length - 1);
+                    var idxCeil = System.Math.Min((int)System.Math.Ceiling(floatIdx), oldSegments.Length - 1);
                     var lengthFrac = floatIdx - idxFloor;
 
-                    var mat1 = segmentTransforms[cablSgs[idxFloor]];
-                    var mat2 = segmentTransforms[cablSgs[idxCeil]];
+                    var mat1 = segmentTransforms[oldSegments[idxFloor]];
+                    var mat2 = segmentTransforms[oldSegments[idxCeil]];
 
                     var interpolatedPropsPos = mat1.Translation.LinearInterpolate(mat2.Translation, lengthFrac);
                     var interpolatedPropsRot = mat1.Quaternion.Interpolate(mat2.Quaternion, lengthFrac);
