@@ -73,7 +73,6 @@ namespace RobotStudio.Services.Physics
             try
             {
                 XDocument d = XDocument.Load(path);
-                var ic = CultureInfo.InvariantCulture;
                 foreach (var elem in d.Root.Elements("PhysicsMaterial"))
                 {
                     PhysicsMaterial pm = new PhysicsMaterial();

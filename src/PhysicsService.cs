@@ -371,8 +371,6 @@ namespace RobotStudio.Services.Physics
 
         public void OnComponentAdded(GraphicComponent component)
         {
-            var station = component.ContainingProject as Station;
-
             // motion control
             OnPhysicsMotionControlChanged(component);
 
